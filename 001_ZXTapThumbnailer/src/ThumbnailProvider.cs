@@ -124,7 +124,7 @@ namespace ZXTapThumbnailer {
                                     headerStr += Convert.ToString(m) + ",L:" + Convert.ToString(n) +"): ";
                                     break;
                             }
-                            for (n = 0; n < 9; n++) {
+                            for (n = 0; n < 10; n++) {
                                 headerStr += (char)(ff[j + 4 + n]);
                             }
                             headerStr += "\r\n";

@@ -193,11 +193,10 @@ namespace ZXTzxThumbnailer
                                         }
                                         // A bitmap-only block of 6144 bytes has no attributes.
                                         // Filling them with 56 (paper 7, ink 0) draws black on
-                                        // white. The fill starts at 6145, so byte 6144 keeps
-                                        // whatever was there before.
+                                        // white.
                                         if ((sectionSize - 6) == 6144)
                                         {
-                                            for (int sectionBytes = 6145; sectionBytes < 6912; sectionBytes++)
+                                            for (int sectionBytes = 6144; sectionBytes < 6912; sectionBytes++)
                                             {
                                                 zxScreenBytes[sectionBytes] = 56;
 
@@ -234,7 +233,7 @@ namespace ZXTzxThumbnailer
                                         }
                                         if ((sectionSize - 21) == 6144)
                                         {
-                                            for (int sectionBytes = 6145; sectionBytes < 6912; sectionBytes++)
+                                            for (int sectionBytes = 6144; sectionBytes < 6912; sectionBytes++)
                                             {
                                                 zxScreenBytes[sectionBytes] = 56;
 
@@ -256,7 +255,7 @@ namespace ZXTzxThumbnailer
                                         }
                                         if ((sectionSize - 21) == 6146)
                                         {
-                                            for (int sectionBytes = 6145; sectionBytes < 6912; sectionBytes++)
+                                            for (int sectionBytes = 6144; sectionBytes < 6912; sectionBytes++)
                                             {
                                                 zxScreenBytes[sectionBytes] = 56;
 
@@ -295,7 +294,7 @@ namespace ZXTzxThumbnailer
                                         }
                                         if ((sectionSize - 10) == 6144)
                                         {
-                                            for (int sectionBytes = 6145; sectionBytes < 6912; sectionBytes++)
+                                            for (int sectionBytes = 6144; sectionBytes < 6912; sectionBytes++)
                                             {
                                                 zxScreenBytes[sectionBytes] = 56;
 

@@ -111,7 +111,7 @@ namespace ZXz80Thumbnailer
                     int curPos = 0, buffCount;
 
                     // A non-zero program counter in the header marks a version 1 snapshot
-                    if (bytesSZX[6] != 0)
+                    if (bytesSZX[6] != 0 || bytesSZX[7] != 0)
                     {
                         // if the memory data is compressed
                         if ((bytesSZX[12] & 32) == 32)
