@@ -51,17 +51,17 @@ namespace ThumbnailHost
                 case ".tap":
                     var tap = new ZXTapThumbnailer.ThumbnailProvider();
                     tap.Initialize(stream, 0);
-                    tap.GetThumbnail(256, out hBitmap, out ZXTapThumbnailer.WTS_ALPHATYPE tapAlpha);
+                    tap.GetThumbnail(256, out hBitmap, out ZXTapThumbnailer.WTS_ALPHATYPE _);
                     break;
                 case ".tzx":
                     var tzx = new ZXTzxThumbnailer.ThumbnailProvider();
                     tzx.Initialize(stream, 0);
-                    tzx.GetThumbnail(256, out hBitmap, out ZXTzxThumbnailer.WTS_ALPHATYPE tzxAlpha);
+                    tzx.GetThumbnail(256, out hBitmap, out ZXTzxThumbnailer.WTS_ALPHATYPE _);
                     break;
                 case ".z80":
                     var z80 = new ZXz80Thumbnailer.ThumbnailProvider();
                     z80.Initialize(stream, 0);
-                    z80.GetThumbnail(256, out hBitmap, out ZXz80Thumbnailer.WTS_ALPHATYPE z80Alpha);
+                    z80.GetThumbnail(256, out hBitmap, out ZXz80Thumbnailer.WTS_ALPHATYPE _);
                     break;
                 default:
                     throw new NotSupportedException("no thumbnail provider for '" + extension + "' files");
