@@ -208,6 +208,11 @@ namespace ZXTapThumbnailer {
                             string txt = headerStr;
                             g.DrawString(txt, fnt, Brushes.White, 4, 4);
                             hBitmap = bmp.GetHbitmap();
+                            redPen.Dispose();
+                            greenPen.Dispose();
+                            yellowPen.Dispose();
+                            cyanPen.Dispose();
+                            fnt.Dispose();
                         }
                     }
                 }

@@ -378,6 +378,7 @@ namespace ZXTzxThumbnailer
                                 case 0x16:
                                 case 0x17:
                                 case 0x18:
+                                    sectionSize = (tzxFile[currentPointer] + (tzxFile[currentPointer + 1] << 8) + (tzxFile[currentPointer + 2] << 16) + (tzxFile[currentPointer + 3] << 24) + 4);
                                     break;
                                 case 0x1A:
                                 case 0x1B:

@@ -164,8 +164,8 @@ namespace ZXz80Thumbnailer
                     }
                     else
                     {
-                        // Longer extended header: the first memory block starts at 86
-                        curPos = 86;
+                        // Longer extended header (54 or 55 bytes): the first memory block follows it
+                        curPos = 32 + bytesSZX[30];
                     }
 
 

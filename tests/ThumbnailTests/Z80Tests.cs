@@ -29,7 +29,7 @@ namespace ThumbnailTests
             return header.Concat(compressed ? Compress(memory) : memory).ToArray();
         }
 
-        // Version 2 or 3: PC 0 and an extended header of 23 or 54 bytes, then the memory pages.
+        // Version 2 or 3: PC 0 and an extended header of 23, 54 or 55 bytes, then the memory pages.
         static byte[] Version2(int extendedLength, params byte[][] pages)
         {
             var header = new byte[32 + extendedLength];
@@ -70,6 +70,13 @@ namespace ThumbnailTests
             var screen = Screen.Make();
             var snapshot = Version2(23, Page(4, new byte[16384], false), Page(8, Memory(screen), true));
             Screen.AssertShows(screen, Program.Render(".z80", snapshot));
+        }
+
+        [Fact]
+        public void Version3With55ByteHeaderGivesTheStoredPage8()
+        {
+            var screen = Screen.Make();
+            Screen.AssertShows(screen, Program.Render(".z80", Version2(55, Page(8, Memory(screen), false))));
         }
 
         [Fact]
