@@ -308,8 +308,11 @@ namespace ZXTzxThumbnailer
                                 case 0x15:
                                     sectionSize = (tzxFile[currentPointer + 5] + (tzxFile[currentPointer + 6] << 8) + (tzxFile[currentPointer + 7] << 16) + 8);
                                     break;
+                                case 0x16:
+                                case 0x17:
+                                case 0x18:
                                 case 0x19:
-                                    // Block 0x19 has a 4-byte little-endian length followed by the
+                                    // Blocks 0x16 to 0x19 have a 4-byte little-endian length followed by the
                                     // body. The 24-bit shift means a length with the top bit set
                                     // makes the result negative, and the sectionSize < 1 check
                                     // then stops the scan.
@@ -374,11 +377,6 @@ namespace ZXTzxThumbnailer
                                     break;
                                 case 0x5A:
                                     sectionSize = 9;
-                                    break;
-                                case 0x16:
-                                case 0x17:
-                                case 0x18:
-                                    sectionSize = (tzxFile[currentPointer] + (tzxFile[currentPointer + 1] << 8) + (tzxFile[currentPointer + 2] << 16) + (tzxFile[currentPointer + 3] << 24) + 4);
                                     break;
                                 case 0x1A:
                                 case 0x1B:
