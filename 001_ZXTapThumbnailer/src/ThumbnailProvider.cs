@@ -82,32 +82,32 @@ namespace ZXTapThumbnailer {
 
             try {
                 using(Bitmap bmp = new Bitmap(256, 192)) {
-                    int i = 1;
-                    byte[] ff = new byte[1];
+                    int tapFileSize;
+                    byte[] tapFile;
                     byte[] scr = new byte[6 * 1152];
                     byte[] scrn = new byte[6 * 1152];
-                    ff = GetStreamContents();
-                    i = ff.Length;
+                    tapFile = GetStreamContents();
+                    tapFileSize = tapFile.Length;
                     int j, k, l, headerMode = 0, m, n;
                     string headerStr = "";
-                    headerMode = 0; j = 0;
+                    j = 0;
 
                     // header handler
                     do {
                         // store current position
                         k = j;
                         // next header is next 2 bytes from current position (little-endian)
-                        l = (ff[j + 1] * 256 + ff[j]) - 2;
+                        l = (tapFile[j + 1] * 256 + tapFile[j]) - 2;
 
                         // handle new block mode
-                        if (ff[j + 2] == 0xFF && l == 6912) {
+                        if (tapFile[j + 2] == 0xFF && l == 6912) {
                             for (m = 0; m < 6912; m++) {
-                                scr[m] = ff[j + 3 + m];
+                                scr[m] = tapFile[j + 3 + m];
                             }
                             headerMode = 1;
                             break;
-                        } else if (ff[j + 2] == 0x00) {
-                            switch (ff[j + 3]) {
+                        } else if (tapFile[j + 2] == 0x00) {
+                            switch (tapFile[j + 3]) {
                                 case 0x00:
                                     headerStr += "Program: ";
                                     break;
@@ -119,19 +119,19 @@ namespace ZXTapThumbnailer {
                                     break;
                                 case 0x03:
                                     headerStr += "Code (S:";
-                                    n = (ff[j + 15] * 256 + ff[j + 14]);
-                                    m = (ff[j + 17] * 256 + ff[j + 16]);
+                                    n = (tapFile[j + 15] * 256 + tapFile[j + 14]);
+                                    m = (tapFile[j + 17] * 256 + tapFile[j + 16]);
                                     headerStr += Convert.ToString(m) + ",L:" + Convert.ToString(n) +"): ";
                                     break;
                             }
                             for (n = 0; n < 10; n++) {
-                                headerStr += (char)(ff[j + 4 + n]);
+                                headerStr += (char)(tapFile[j + 4 + n]);
                             }
                             headerStr += "\r\n";
                         }
                         // next header offset = current position + len of block + 2 bytes header len + 2 bytes block len
                         j = k + l + 4;
-                    } while (j < i);
+                    } while (j < tapFileSize);
 
                     // graphics mode handler
                     if (headerMode == 1) {
@@ -148,12 +148,12 @@ namespace ZXTapThumbnailer {
                         }
 
                         int z = 0;
-                        int col = 0, colb1 = 0, colb2 = 0, bright;
+                        int col = 0, ink = 0, paper = 0, bright;
                         byte currentByte;
                         for (int line = 0; line <= 191; line++) {
-                            for (int jii = 0; jii <= 31; z++, jii++) {
+                            for (int column = 0; column <= 31; z++, column++) {
                                 bright = 0;
-                                currentByte = scr[6144 + line / 8 * 32 + jii];
+                                currentByte = scr[6144 + line / 8 * 32 + column];
                                 if ((currentByte & 128) != 0)
                                     currentByte -= 128;
                                 if ((currentByte & 64) != 0) {
@@ -161,31 +161,31 @@ namespace ZXTapThumbnailer {
                                     bright = 8;
                                 }
 
-                                colb2 = currentByte / 8;
-                                colb1 = currentByte - colb2 * 8 + bright;
-                                colb2 = colb2 + bright;
-                                col = jii * 8;
+                                paper = currentByte / 8;
+                                ink = currentByte - paper * 8 + bright;
+                                paper = paper + bright;
+                                col = column * 8;
                                 switch (scrn[z]) {
                                     case 0: {
                                             for (int m2 = 0; m2 <= 7; m2++) {
-                                                bmp.SetPixel(col + m2, line, colors[colb2]);
+                                                bmp.SetPixel(col + m2, line, colors[paper]);
                                             }
                                             break;
                                         }
                                     case 255: {
                                             for (int m2 = 0; m2 <= 7; m2++) {
-                                                bmp.SetPixel(col + m2, line, colors[colb1]);
+                                                bmp.SetPixel(col + m2, line, colors[ink]);
                                             }
                                             break;
                                         }
                                     default: {
-                                            byte mask;
-                                            for (mask = 0; mask <= 7; mask++) {
-                                                byte mask2 = (byte)Math.Pow(2, mask);
-                                                if ((scrn[z] & mask2) == mask2)
-                                                    bmp.SetPixel(col + (7 - mask), line, colors[colb1]);
+                                            byte bit;
+                                            for (bit = 0; bit <= 7; bit++) {
+                                                byte mask = (byte)Math.Pow(2, bit);
+                                                if ((scrn[z] & mask) == mask)
+                                                    bmp.SetPixel(col + (7 - bit), line, colors[ink]);
                                                 else
-                                                    bmp.SetPixel(col + (7 - mask), line, colors[colb2]);
+                                                    bmp.SetPixel(col + (7 - bit), line, colors[paper]);
                                             }
                                             break;
                                         }
@@ -196,17 +196,16 @@ namespace ZXTapThumbnailer {
                     } else {
                         using(Graphics g = Graphics.FromImage(bmp)) {
                             g.Clear(Color.Black);
-                            Pen redPen = new Pen(Color.FromArgb(255, 255, 0, 0), (float)25.0);
-                            Pen greenPen = new Pen(Color.FromArgb(255, 0, 255, 0), (float)25.0);
-                            Pen yellowPen = new Pen(Color.FromArgb(255, 255, 255, 0), (float)25.0);
-                            Pen cyanPen = new Pen(Color.FromArgb(255, 0, 255, 255), (float)25.0);
+                            Pen redPen = new Pen(Color.FromArgb(255, 255, 0, 0), 25.0f);
+                            Pen greenPen = new Pen(Color.FromArgb(255, 0, 255, 0), 25.0f);
+                            Pen yellowPen = new Pen(Color.FromArgb(255, 255, 255, 0), 25.0f);
+                            Pen cyanPen = new Pen(Color.FromArgb(255, 0, 255, 255), 25.0f);
                             g.DrawLine(cyanPen, 222, 201, 275, 160);
                             g.DrawLine(greenPen, 191, 201, 275, 127);
                             g.DrawLine(yellowPen, 160, 201, 275, 94);
                             g.DrawLine(redPen, 129, 201, 275, 61);
                             Font fnt = new Font("Arial", 10);
-                            string txt = headerStr;
-                            g.DrawString(txt, fnt, Brushes.White, 4, 4);
+                            g.DrawString(headerStr, fnt, Brushes.White, 4, 4);
                             hBitmap = bmp.GetHbitmap();
                             redPen.Dispose();
                             greenPen.Dispose();
