@@ -108,8 +108,6 @@ namespace ZXTzxThumbnailer
                 // file, is swallowed. hBitmap then stays IntPtr.Zero.
                 try
                 {
-                    byte zxScreenByte;
-                    int zxByte;
                     // The array is sized 6920 rather than 6912 because block 0x11 copies up to
                     // 6919 data bytes. Only the first 6912 are decoded.
                     byte[] zxScreenBytes = new byte[6920];
@@ -117,8 +115,8 @@ namespace ZXTzxThumbnailer
 
                     using (Bitmap bmp = new Bitmap(256, 192))
                     {
-                        int tzxFileSize = 1;
-                        byte[] tzxFile = new byte[1];
+                        int tzxFileSize;
+                        byte[] tzxFile;
                         byte screenFound = 0;
 
                         tzxFile = GetStreamContents();
@@ -136,20 +134,20 @@ namespace ZXTzxThumbnailer
                         // A TZX file starts with the text "ZXTape!", so only the 'Z' at offset 0
                         // and the '!' at offset 6 are checked. The 10-byte header also carries the
                         // version bytes, which is why block parsing starts at offset 10.
-                        if (Convert.ToString((char)tzxFile[0]) != "Z" || Convert.ToString((char)tzxFile[6]) != "!")
+                        if (tzxFile[0] != 'Z' || tzxFile[6] != '!')
                         {
                             return;
                         }
 
-                        int thechunkID = 0;
+                        int blockID;
                         int currentPointer = 10;
-                        int sectionSize = 900900900;
+                        int sectionSize;
 
                         do
                         {
-                            thechunkID = tzxFile[currentPointer];
+                            blockID = tzxFile[currentPointer];
                             currentPointer++;
-                            switch (thechunkID)
+                            switch (blockID)
                             {
 
                                 case 0x10:
@@ -285,10 +283,7 @@ namespace ZXTzxThumbnailer
 
                                             // Block 0x14 (pure data) is read as a screen with
                                             // every byte XORed with 0x2E before decoding.
-                                            zxByte = 0x2E;
-                                            zxScreenByte = (byte)zxByte;
-
-                                            zxScreenBytes[sectionBytes] = (byte)(tzxFile[currentPointer + 10 + sectionBytes] ^ zxScreenByte);
+                                            zxScreenBytes[sectionBytes] = (byte)(tzxFile[currentPointer + 10 + sectionBytes] ^ 0x2E);
 
 
                                         }
@@ -316,7 +311,7 @@ namespace ZXTzxThumbnailer
                                     // body. The 24-bit shift means a length with the top bit set
                                     // makes the result negative, and the sectionSize < 1 check
                                     // then stops the scan.
-                                    sectionSize = sectionSize = (tzxFile[currentPointer] + (tzxFile[currentPointer + 1] << 8) + (tzxFile[currentPointer + 2] << 16) + (tzxFile[currentPointer + 3] << 24) + 4);
+                                    sectionSize = (tzxFile[currentPointer] + (tzxFile[currentPointer + 1] << 8) + (tzxFile[currentPointer + 2] << 16) + (tzxFile[currentPointer + 3] << 24) + 4);
                                     break;
                                 case 0x20:
                                     sectionSize = 2;
@@ -441,7 +436,7 @@ namespace ZXTzxThumbnailer
                                     // bytes moves down one pixel line. Example: i1=1, i2=2 starts
                                     // at 2048+64=2112, then 2368, 2624 and so on up to 3904, eight
                                     // lines in all.
-                                    for (int i3 = 0 + (2048 * i1) + (i2 * 32); i3 <= 2048 * (i1 + 1) - 1; i3 = i3 + 256)
+                                    for (int i3 = (2048 * i1) + (i2 * 32); i3 <= 2048 * (i1 + 1) - 1; i3 = i3 + 256)
                                     {
                                         for (int pixPosition = 0; pixPosition <= 31; pixPosition++)
                                         {
@@ -455,13 +450,12 @@ namespace ZXTzxThumbnailer
                             int xx = 0;
                             int ink = 0;
                             int paper = 0;
-                            int col = 0;
                             for (int y = 0; y <= 191; y++)
                             {
 
                                 for (int x = 0; x <= 31; x++, countZX++)
                                 {
-                                    int paperColourBrightOn = 0;
+                                    int bright = 0;
                                     // Attributes start at offset 6144, one byte per 8x8 cell, 32
                                     // cells per row. Example: pixel line y=17, column x=5 reads
                                     // 6144 + 2*32 + 5 = 6213.
@@ -478,14 +472,14 @@ namespace ZXTzxThumbnailer
                                     if ((zxColourCode & 0x40) != 0)
                                     {
                                         zxColourCode -= 0x40;
-                                        paperColourBrightOn = 8;
+                                        bright = 8;
                                     }
                                     // Bits 3 to 5 give paper and bits 0 to 2 give ink. Example:
                                     // 0x79 gives bright=8, paper 7+8=15 (white) and ink 1+8=9
                                     // (bright blue).
-                                    col = zxColourCode / 8;
-                                    ink = zxColourCode - (col * 8) + paperColourBrightOn;
-                                    col = col + paperColourBrightOn;
+                                    paper = zxColourCode / 8;
+                                    ink = zxColourCode - (paper * 8) + bright;
+                                    paper = paper + bright;
                                     xx = x * 8;
                                     switch (zxScreenBytesRef[countZX])
                                     {
@@ -495,7 +489,7 @@ namespace ZXTzxThumbnailer
                                         case 0x00:
                                             for (int i = 0; i <= 7; i++)
                                             {
-                                                bmp.SetPixel(xx + i, y, zxColours[col]);
+                                                bmp.SetPixel(xx + i, y, zxColours[paper]);
                                             }
                                             continue;
                                         case 0xff:
@@ -514,7 +508,7 @@ namespace ZXTzxThumbnailer
                                                 if ((zxScreenBytesRef[countZX] & z) == z)
                                                     bmp.SetPixel(xx + 7 - i, y, zxColours[ink]);
                                                 else
-                                                    bmp.SetPixel(xx + 7 - i, y, zxColours[col]);
+                                                    bmp.SetPixel(xx + 7 - i, y, zxColours[paper]);
 
                                             }
                                             break;
