@@ -61,7 +61,7 @@ namespace ZXz80Thumbnailer
                 System.Runtime.InteropServices.ComTypes.STATSTG OutputFileInfo;
                 this.Stream.Stat(out OutputFileInfo, 1); // STATFLAG_NONAME
                 byte[] FileBytes = new byte[OutputFileInfo.cbSize];
-                IntPtr FileBytesRead = System.Runtime.InteropServices.Marshal.AllocCoTaskMem((int)System.Runtime.InteropServices.Marshal.SizeOf(typeof(UInt64)));
+                IntPtr FileBytesRead = System.Runtime.InteropServices.Marshal.AllocCoTaskMem(System.Runtime.InteropServices.Marshal.SizeOf(typeof(UInt64)));
                 try
                 {
                     this.Stream.Read(FileBytes, FileBytes.Length, FileBytesRead);
@@ -103,30 +103,30 @@ namespace ZXz80Thumbnailer
                 {
                     // Initialise values
                     byte pFlagData = 0; // whether we have or haven't found the pixel data
-                    byte[] bytesSZX = new byte[1]; // bytes read from file
+                    byte[] z80Bytes; // bytes read from file
                     byte[] pData = new byte[6912]; // an array to hold the .scr pixel and attribute data
                     byte[] pDataLayout = new byte[6912]; // an array to hold the laid-out pixel and attribute data
-                    bytesSZX = GetStreamContents();
-                    int szxLength = bytesSZX.Length;
+                    z80Bytes = GetStreamContents();
+                    int z80Length = z80Bytes.Length;
                     int curPos = 0, buffCount;
 
                     // A non-zero program counter in the header marks a version 1 snapshot
-                    if (bytesSZX[6] != 0 || bytesSZX[7] != 0)
+                    if (z80Bytes[6] != 0 || z80Bytes[7] != 0)
                     {
                         // if the memory data is compressed
-                        if ((bytesSZX[12] & 32) == 32)
+                        if ((z80Bytes[12] & 32) == 32)
                         {
                             // We need to decompress
                             curPos = 30; // the data follows the 30-byte header
                             buffCount = 0;
                             do
                             {
-                                if ((bytesSZX[curPos] == 0xED) && (bytesSZX[(curPos + 1)] == 0xED)) // compression tag
+                                if ((z80Bytes[curPos] == 0xED) && (z80Bytes[(curPos + 1)] == 0xED)) // compression tag
                                 {
-                                    int pNoOfTags = bytesSZX[(curPos + 2)];
+                                    int pNoOfTags = z80Bytes[(curPos + 2)];
                                     for (int i = 0; i < pNoOfTags; i++)
                                     {
-                                        pData[buffCount] = bytesSZX[(curPos + 3)];
+                                        pData[buffCount] = z80Bytes[(curPos + 3)];
                                         buffCount++;
                                         if (buffCount >= 6912)
                                         {
@@ -137,7 +137,7 @@ namespace ZXz80Thumbnailer
                                 }
                                 else // no compression tag
                                 {
-                                    pData[buffCount] = bytesSZX[(curPos)];
+                                    pData[buffCount] = z80Bytes[(curPos)];
                                     buffCount++;
                                     curPos++;
                                 } // end curPos 
@@ -150,14 +150,14 @@ namespace ZXz80Thumbnailer
                             // The memory data is stored uncompressed after the header
                             for (int i = 0; i < 6912; i++)
                             {
-                                pData[i] = bytesSZX[30 + i];
+                                pData[i] = z80Bytes[30 + i];
                             }
                             pFlagData = 1;
                         }
 
 
                     }
-                    else if (bytesSZX[30] == 23)
+                    else if (z80Bytes[30] == 23)
                     {
                         // Extended header of 23 bytes: the first memory block starts at 55
                         curPos = 55;
@@ -165,7 +165,7 @@ namespace ZXz80Thumbnailer
                     else
                     {
                         // Longer extended header (54 or 55 bytes): the first memory block follows it
-                        curPos = 32 + bytesSZX[30];
+                        curPos = 32 + z80Bytes[30];
                     }
 
 
@@ -180,8 +180,8 @@ namespace ZXz80Thumbnailer
                         // loop through blocks until we find ram pages
                         do
                         {
-                            pIDBlockID = bytesSZX[curPos + 2];
-                            pIDSize = bytesSZX[(curPos)] + (bytesSZX[(curPos + 1)] * 256);
+                            pIDBlockID = z80Bytes[curPos + 2];
+                            pIDSize = z80Bytes[(curPos)] + (z80Bytes[(curPos + 1)] * 256);
 
                             if (pIDSize == 65535)
                             {
@@ -209,12 +209,12 @@ namespace ZXz80Thumbnailer
                                     buffCount = 0;
                                     do
                                     {
-                                        if ((bytesSZX[curPos] == 0xED) && (bytesSZX[(curPos + 1)] == 0xED)) // compression tag
+                                        if ((z80Bytes[curPos] == 0xED) && (z80Bytes[(curPos + 1)] == 0xED)) // compression tag
                                         {
-                                            int pNoOfTags = bytesSZX[(curPos + 2)];
+                                            int pNoOfTags = z80Bytes[(curPos + 2)];
                                             for (int i = 0; i < pNoOfTags; i++)
                                             {
-                                                pData[buffCount] = bytesSZX[(curPos + 3)];
+                                                pData[buffCount] = z80Bytes[(curPos + 3)];
                                                 buffCount++;
                                                 if (buffCount >= 6912)
                                                 {
@@ -225,7 +225,7 @@ namespace ZXz80Thumbnailer
                                         }
                                         else // no compression tag
                                         {
-                                            pData[buffCount] = bytesSZX[(curPos)];
+                                            pData[buffCount] = z80Bytes[(curPos)];
                                             buffCount++;
                                             curPos++;
                                         } // end curPos 
@@ -238,13 +238,13 @@ namespace ZXz80Thumbnailer
                                     // the block is stored uncompressed
                                     for (int i = 0; i < 6912; i++)
                                     {
-                                        pData[i] = bytesSZX[curPos + i];
+                                        pData[i] = z80Bytes[curPos + i];
                                     }
                                     pFlagData = 1;
                                 }
 
                             }
-                        } while (pFlagData != 1 && curPos < szxLength);
+                        } while (pFlagData != 1 && curPos < z80Length);
                     }
 
                     if (pFlagData == 1)
@@ -274,16 +274,16 @@ namespace ZXz80Thumbnailer
                         pCntr = 0;
 
                         int pX = 0;
-                        int pAttb = 0;
-                        int pFG = 0;
-                        int pPap = 0;
+                        int pInk = 0;
+                        int pPaper = 0;
+                        int pBright = 0;
                         int y = 0;
                         int pAttMap = 0;
                         for (y = 0; y <= 191; y++)
                         {
                             for (int x = 0; x <= 31; x++)
                             {
-                                pPap = 0;
+                                pBright = 0;
                                 pAttMap = pData[6144 + (((y / 8) * 32) + x)];
                                 if ((pAttMap & 128) != 0)
                                 {
@@ -292,24 +292,24 @@ namespace ZXz80Thumbnailer
                                 if ((pAttMap & 64) != 0)
                                 {
                                     pAttMap -= 64;
-                                    pPap = 8;
+                                    pBright = 8;
                                 }
-                                pFG = pAttMap / 8;
-                                pBtmp = pAttMap - (pFG * 8) + pPap;
-                                pFG += pPap;
+                                pPaper = pAttMap / 8;
+                                pInk = pAttMap - (pPaper * 8) + pBright;
+                                pPaper += pBright;
                                 pX = x * 8;
                                 switch (pDataLayout[pCntr])
                                 {
                                     case 0:
                                         for (int pB = 0; pB <= 7; pB++)
                                         {
-                                            image.SetPixel(pX + pB, y, Palette[pFG]);
+                                            image.SetPixel(pX + pB, y, Palette[pPaper]);
                                         }
                                         break;
                                     case 255:
                                         for (int pB = 0; pB <= 7; pB++)
                                         {
-                                            image.SetPixel(pX + pB, y, Palette[pBtmp]);
+                                            image.SetPixel(pX + pB, y, Palette[pInk]);
                                         }
                                         break;
                                     default:
@@ -319,11 +319,11 @@ namespace ZXz80Thumbnailer
                                             byte bitwise = (byte)(Math.Pow(2, i));
                                             if ((pDataLayout[pCntr] & bitwise) == bitwise)
                                             {
-                                                image.SetPixel(pX + (7 - i), y, Palette[pBtmp]);
+                                                image.SetPixel(pX + (7 - i), y, Palette[pInk]);
                                             }
                                             else
                                             {
-                                                image.SetPixel(pX + (7 - i), y, Palette[pFG]);
+                                                image.SetPixel(pX + (7 - i), y, Palette[pPaper]);
                                             }
                                         }
                                         break;
